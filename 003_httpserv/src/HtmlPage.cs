@@ -19,10 +19,9 @@ namespace httpserv
 
         public static Dictionary<String, String> replacements = new Dictionary<string,string>();
         /// <summary>
-        /// Greedy match, so two placeholders on one line are captured as a single name.
-        /// "&lt;%=A%&gt; &lt;%=B%&gt;" yields the key "A%&gt; &lt;%=B".
+        /// Lazy match, so each placeholder on a line is captured with its own name.
         /// </summary>
-        static Regex regex = new Regex("<%=(?<name>.+)%>", RegexOptions.Compiled);
+        static Regex regex = new Regex("<%=(?<name>.+?)%>", RegexOptions.Compiled);
 
         static HtmlPage()
         {

@@ -162,10 +162,7 @@ namespace httpserv
                     readParams(getstring, getParams);
                 }
 
-                // new Uri needs an absolute URI. A plain "/path" may not parse as absolute on
-                // every platform, and then this throws and the connection ends.
-                Uri u = new Uri(requestedPath);  
-                requestedPath = u.LocalPath;
+                requestedPath = Uri.UnescapeDataString(requestedPath);
             }
             else
                 throw new Exception("Not a valid HTTP header");
@@ -318,13 +315,13 @@ namespace httpserv
         }
 
         /// <summary>
-        /// Decodes %XX sequences only; '+' is left as it is. A '%' without two hex digits after it
+        /// Decodes '+' as a space and %XX sequences. A '%' without two hex digits after it
         /// throws. Each escape becomes one char, so "%41" gives "A", and multi-byte UTF-8 sequences
         /// are not combined into a single character.
         /// </summary>
         public static String UrlDecode(String url)
         {
-            StringBuilder newurl = new StringBuilder(url, 1024);
+            StringBuilder newurl = new StringBuilder(url.Replace('+', ' '), 1024);
             int pos;
             while ((pos = newurl.ToString().IndexOf("%")) != -1)
             {

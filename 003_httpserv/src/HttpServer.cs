@@ -74,7 +74,7 @@ namespace httpserv
             port = 8081;
 
             // Load settings 
-            string sExeFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
+            string sExeFolder = Util.AppPath.getAppPath();
             XmlTextReader xmlSettings = new XmlTextReader(sExeFolder + "/res/config.xml");
             xmlSettings.XmlResolver = null;
 
@@ -132,7 +132,7 @@ namespace httpserv
         #endregion
 
         #region Trace
-        public void WriteToEventLog(int code, string message, bool important)
+        public void WriteToEventLog(int code, string message, bool important = false)
         {
         }
 

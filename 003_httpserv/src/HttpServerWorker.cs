@@ -138,11 +138,9 @@ namespace httpserv
                     int b;
                     int nbRC = 0; //nb Ret Ch.
                     PendingTimeOut pto = new PendingTimeOut(Thread.CurrentThread);
-                    // One-shot timer: it fires once after RECEIVE_TIMEOUT ms and is not repeated.
-                    // Because the period is -1, the else branch in TimerTimeOut never gets a
-                    // second tick, so any connection still in the header phase after 5 s is
-                    // aborted, even one that is sending data.
-                    System.Threading.Timer timeout = new System.Threading.Timer(this.TimerTimeOut, pto, HttpServerWorker.RECEIVE_TIMEOUT, -1);
+                    // Ticks every RECEIVE_TIMEOUT ms: a connection that sent nothing since the previous
+                    // tick is aborted, one that is still sending goes on.
+                    System.Threading.Timer timeout = new System.Threading.Timer(this.TimerTimeOut, pto, HttpServerWorker.RECEIVE_TIMEOUT, HttpServerWorker.RECEIVE_TIMEOUT);
                     // nbRC counts consecutive bytes of the sequence CR LF CR LF. Even counts
                     // expect '\r' and odd counts expect '\n', and any other byte resets the count
                     // to 0. Reaching 4 means the header ended. The body is not read here;

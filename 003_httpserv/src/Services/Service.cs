@@ -114,7 +114,7 @@ namespace httpserv.Services
             }
             else
             {
-                // sRequestedPath has already been decoded to Uri.LocalPath, so percent-encoded
+                // sRequestedPath has already been percent-decoded, so percent-encoded
                 // dots show up here as literal "..".
                 path += this.Request.sRequestedPath.TrimStart('/');
             }
