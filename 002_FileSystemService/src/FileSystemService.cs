@@ -45,7 +45,7 @@ namespace FileSystemService
 			
 			if(!logged)
 			{
-				ErrorResponse r=new ErrorResponse(Request,Response.ResponseType.Found);
+				ErrorResponse r=new ErrorResponse(Request,Response.ResponseType.MOVED_TEMPORARILY);
 				r.newLocation="/authent/";
 				if(Request.ContentLength!=0)
 				{
@@ -101,19 +101,19 @@ namespace FileSystemService
 						req.ReadMultipartBody(Request.ContentType,Request.ContentLength,Request.networkStream);
 					
 						// redirect to the file manager
-						ErrorResponse fr=new ErrorResponse(Request,Response.ResponseType.Found);
+						ErrorResponse fr=new ErrorResponse(Request,Response.ResponseType.MOVED_TEMPORARILY);
 						fr.newLocation=Request.sRequestedPath;
 						return sendResponse(fr);
 					}
 					catch(Exception)
 					{
-						ErrorResponse fr=new ErrorResponse(Request,Response.ResponseType.InternalServerError);
+						ErrorResponse fr=new ErrorResponse(Request,Response.ResponseType.INTERNAL_SERVER_ERROR);
 						return sendResponse(fr);
 					}
 				}
 				else
 				{
-					ErrorResponse fr=new ErrorResponse(Request,Response.ResponseType.Found);
+					ErrorResponse fr=new ErrorResponse(Request,Response.ResponseType.MOVED_TEMPORARILY);
 					fr.newLocation="/";
 					return sendResponse(fr);
 				}
@@ -123,13 +123,13 @@ namespace FileSystemService
 				// Empty path, redirect to added "/"
 				if( sLogicalPath == null )
 				{
-					ErrorResponse fr=new ErrorResponse(Request,Response.ResponseType.Found);
+					ErrorResponse fr=new ErrorResponse(Request,Response.ResponseType.MOVED_TEMPORARILY);
 					fr.newLocation=Request.sRequestedPath + "/";
 					return sendResponse(fr);
 				}
 
 				// on nettoie las caracteres interdits
-				sLogicalPath = sLogicalPath.Replace('/','\\');
+				sLogicalPath = sLogicalPath.Replace('/',System.IO.Path.DirectorySeparatorChar);
 
 				// on interdid totalement les ".." dans les url
 				if( sLogicalPath.IndexOf("..") != -1 )
@@ -137,11 +137,19 @@ namespace FileSystemService
 					throw new PathException(sLogicalPath);
 				}
 
+				// the edit view's links : delete or rename a file or a folder
+				string action=Request.AllParams["action"];
+				string sEntry=sLogicalPath.TrimEnd(System.IO.Path.DirectorySeparatorChar);
+				if( (action=="delete" || action=="rename") && (System.IO.File.Exists(sEntry) || System.IO.Directory.Exists(sEntry)) )
+				{
+					return sendResponse(EditEntry(action, sEntry));
+				}
+
 				// do we have _ONE_ file ?
-				if( System.IO.File.Exists( sLogicalPath ) )
+				if( System.IO.File.Exists( sLogicalPath.TrimEnd(System.IO.Path.DirectorySeparatorChar) ) )
 				{
 						
-					System.IO.FileInfo fi=new System.IO.FileInfo(sLogicalPath.TrimEnd('\\'));
+					System.IO.FileInfo fi=new System.IO.FileInfo(sLogicalPath.TrimEnd(System.IO.Path.DirectorySeparatorChar));
 
 					string p=fi.FullName;
 					p=(new System.Uri(p)).AbsolutePath;
@@ -161,12 +169,12 @@ namespace FileSystemService
 						}
 							
 						// Send a Thumbnail Response
-						ThumbnailResponse r=new ThumbnailResponse(Request,sLogicalPath,w,h);
-						return sendResponse(r);
+						ThumbnailResponse tr=new ThumbnailResponse(Request,fi.FullName,w,h);
+						return sendResponse(tr);
 					}
 					
 					// Send a file response
-					FileResponse r=new FileResponse(Request, sLogicalPath);
+					FileResponse r=new FileResponse(Request, fi.FullName);
 					r.sDateModified=Request.sIfModified;
 					
 					if(Request.AllParams["mode"]=="download")
@@ -195,7 +203,7 @@ namespace FileSystemService
 					}
 					else 
 					{
-						ErrorResponse r=new ErrorResponse(Request,Response.ResponseType.MovedPermanently);
+						ErrorResponse r=new ErrorResponse(Request,Response.ResponseType.MOVED_PERMANENTLY);
 						r.newLocation=Request.sRequestedPath + "/";
 						return sendResponse(r);
 					}
@@ -203,10 +211,43 @@ namespace FileSystemService
 				else
 				{
 					// do not exist -> error 404
-					ErrorResponse r = new ErrorResponse(Request,Response.ResponseType.NotFound);
+					ErrorResponse r = new ErrorResponse(Request,Response.ResponseType.NOT_FOUND);
 					return sendResponse(r);
 				}
 			}
+		}
+
+		// Deletes or renames the entry, then redirects to its folder's edit view; a rename
+		// without a new name asks for it first.
+		Response EditEntry(string action, string sEntry)
+		{
+			string newname=Request.AllParams["newname"];
+			if(action=="rename" && newname==null)
+			{
+				return new RenameResponse(Request, System.IO.Path.GetFileName(sEntry));
+			}
+
+			bool isFolder=System.IO.Directory.Exists(sEntry);
+			if(action=="delete")
+			{
+				if(isFolder)
+					System.IO.Directory.Delete(sEntry, true);
+				else
+					System.IO.File.Delete(sEntry);
+			}
+			else
+			{
+				string sNewEntry=System.IO.Path.Combine(System.IO.Path.GetDirectoryName(sEntry), System.IO.Path.GetFileName(newname));
+				if(isFolder)
+					System.IO.Directory.Move(sEntry, sNewEntry);
+				else
+					System.IO.File.Move(sEntry, sNewEntry);
+			}
+
+			string sPath=Request.sRequestedPath.TrimEnd('/');
+			ErrorResponse r=new ErrorResponse(Request,Response.ResponseType.MOVED_TEMPORARILY);
+			r.newLocation=sPath.Substring(0, sPath.LastIndexOf('/') + 1) + "?mode=edit";
+			return r;
 		}
 	}
 }

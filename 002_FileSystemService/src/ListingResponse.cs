@@ -132,7 +132,7 @@ namespace FileSystemService
                             // send result.
                             if ((request.SUserAgent.IndexOf(".NET CLR 3.5") != -1 || request.SUserAgent.IndexOf(".NET CLR 4") != -1) && request.SUserAgent.IndexOf("MSIE") != -1)
                             {
-                                Response r = new ErrorResponse(request, httpserv.Responses.Response.ResponseType._302);
+                                Response r = new ErrorResponse(request, httpserv.Responses.Response.ResponseType.MOVED_TEMPORARILY);
                                 r.newLocation = "/3DGallery.xbap?path=" + sLogicalPath.TrimStart('/');
                                 r.mustCloseConnection = true;
 
@@ -232,7 +232,7 @@ namespace FileSystemService
                 {
                     foreach (string file in files)
                     {
-                        if (file.ToLower().EndsWith("\\folder.jpg"))
+                        if (Path.GetFileName(file).ToLower() == "folder.jpg")
                         {
                             bHasFolderjpg = true;
                             break;
@@ -508,14 +508,14 @@ namespace FileSystemService
                 string title = null;
 
                 // Names longer than 16 characters are cut to 14 plus "...", and the full name is
-                // kept in the title tooltip. The cut name is also used in the href.
+                // kept in the title tooltip and the href.
                 if (currFolder.Length > 16)
                 {
                     title = currFolder;
                     currFolder = currFolder.Substring(0, 14) + "...";
                 }
 
-                SendData("\n<a " + (title == null ? "" : "title=\"" + htmlEncode(title) + "\"") + "class=\"folder\" href=\"" + htmlEncode(currFolder) + "/\"><img src=\"/img/folderclosed.png\" style=\"width:32px;height:32px;\">" + htmlEncode(currFolder) + "</a>");
+                SendData("\n<a " + (title == null ? "" : "title=\"" + htmlEncode(title) + "\"") + "class=\"folder\" href=\"" + htmlEncode(title == null ? currFolder : title) + "/\"><img src=\"/img/folderclosed.png\" style=\"width:32px;height:32px;\">" + htmlEncode(currFolder) + "</a>");
             }
         }
 

@@ -1,0 +1,33 @@
+using System;
+using System.Net;
+using System.Text;
+
+using httpserv;
+using httpserv.Responses;
+
+namespace FileSystemService
+{
+    /// <summary>
+    /// The page of the edit view's rename link: a form that posts the new name (newname).
+    /// </summary>
+    public class RenameResponse : Response
+    {
+        string sName;
+
+        public RenameResponse(HttpRequest request, string sName)
+            : base(request)
+        {
+            this.sName = sName;
+        }
+
+        public override bool Send()
+        {
+            sMime = "text/html; charset=utf-8";
+            response = Encoding.UTF8.GetBytes(HtmlPage.docStart1 + HtmlPage.docStart2 +
+                "<form method=\"post\" action=\"?action=rename\">Rename " + WebUtility.HtmlEncode(sName) + " : " +
+                "<input type=\"text\" name=\"newname\" value=\"" + WebUtility.HtmlEncode(sName) + "\"/><input type=\"submit\" value=\"OK\"/></form>" +
+                HtmlPage.docEnd);
+            return SendResponseHeaders();
+        }
+    }
+}
