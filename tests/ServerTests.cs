@@ -65,7 +65,7 @@ namespace Tests
         [Fact]
         public void FormValues_DecodePlusAndEscapes()
         {
-            Assert.Equal("a b+cA", HttpRequest.UrlDecode("a+b%2Bc%41"));
+            Assert.Equal("a b+cA%41", HttpRequest.UrlDecode("a+b%2Bc%41%2541"));
             Assert.Throws<InvalidUrlException>(delegate { HttpRequest.UrlDecode("a%4"); });
             Assert.Equal("301", TestServer.Status(TestServer.Send("GET /authent/?user=%61dmin&pwd=admi%6e HTTP/1.1\r\n\r\n")));
         }

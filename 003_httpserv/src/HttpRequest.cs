@@ -322,8 +322,8 @@ namespace httpserv
         public static String UrlDecode(String url)
         {
             StringBuilder newurl = new StringBuilder(url.Replace('+', ' '), 1024);
-            int pos;
-            while ((pos = newurl.ToString().IndexOf("%")) != -1)
+            int pos = -1;
+            while ((pos = newurl.ToString().IndexOf("%", pos + 1)) != -1)
             {
                 if (newurl.Length > pos + 2 && Uri.IsHexDigit(newurl[pos + 1]) && Uri.IsHexDigit(newurl[pos + 2]))
                 {

@@ -39,7 +39,7 @@ namespace RegeditService
 
             if (!session_ok)
             {
-                ErrorResponse er = new ErrorResponse(Request, Response.ResponseType.REDIRECT);
+                ErrorResponse er = new ErrorResponse(Request, Response.ResponseType.MOVED_TEMPORARILY);
                 er.newLocation = "/authent/";
                 if (Request.ContentLength != 0)
                 {
