@@ -137,7 +137,7 @@ namespace FileSystemService
 					throw new PathException(sLogicalPath);
 				}
 
-				// the edit view's links : delete or rename a file or a folder
+				// the entry without its trailing separator; the edit view's links delete or rename it
 				string action=Request.AllParams["action"];
 				string sEntry=sLogicalPath.TrimEnd(System.IO.Path.DirectorySeparatorChar);
 				if( (action=="delete" || action=="rename") && (System.IO.File.Exists(sEntry) || System.IO.Directory.Exists(sEntry)) )
@@ -146,10 +146,10 @@ namespace FileSystemService
 				}
 
 				// do we have _ONE_ file ?
-				if( System.IO.File.Exists( sLogicalPath.TrimEnd(System.IO.Path.DirectorySeparatorChar) ) )
+				if( System.IO.File.Exists( sEntry ) )
 				{
 						
-					System.IO.FileInfo fi=new System.IO.FileInfo(sLogicalPath.TrimEnd(System.IO.Path.DirectorySeparatorChar));
+					System.IO.FileInfo fi=new System.IO.FileInfo(sEntry);
 
 					string p=fi.FullName;
 					p=(new System.Uri(p)).AbsolutePath;
