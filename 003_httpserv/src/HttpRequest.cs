@@ -257,11 +257,12 @@ namespace httpserv
             }
 
             {
-                // A body is read only for urlencoded forms. Other content types leave their bytes
-                // on the stream, where the next keep-alive request would read them as a header.
+                // A body is read only for urlencoded forms, with or without a charset parameter.
+                // Other content types leave their bytes on the stream, where the next keep-alive
+                // request would read them as a header.
                 if (nContentLength != 0)
                 {
-                    if (ContentType == "application/x-www-form-urlencoded")
+                    if (ContentType != null && ContentType.StartsWith("application/x-www-form-urlencoded"))
                     {
                         HttpRequestContent requestContent = new HttpRequestContent();
                         MemoryStream body = new MemoryStream();

@@ -162,11 +162,16 @@ namespace httpserv
 
         public bool isAuthorizedIp(string ip)
         {
-            if (authorizedIPs.Contains(ip))
-                return true;
-            else if (IpAuth(ip))
+            // worker threads share the list; the question itself is asked outside the lock
+            lock (authorizedIPs)
             {
-                authorizedIPs.Add(ip);
+                if (authorizedIPs.Contains(ip))
+                    return true;
+            }
+            if (IpAuth(ip))
+            {
+                lock (authorizedIPs)
+                    authorizedIPs.Add(ip);
                 return true;
             }
             return false;

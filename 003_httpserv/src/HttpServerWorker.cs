@@ -125,6 +125,7 @@ namespace httpserv
 
             HttpRequest req = null;
             Service currentService = null;
+            System.Threading.Timer timeout = null;
 
             try
             {
@@ -140,7 +141,7 @@ namespace httpserv
                     PendingTimeOut pto = new PendingTimeOut(Thread.CurrentThread);
                     // Ticks every RECEIVE_TIMEOUT ms: a connection that sent nothing since the previous
                     // tick is aborted, one that is still sending goes on.
-                    System.Threading.Timer timeout = new System.Threading.Timer(this.TimerTimeOut, pto, HttpServerWorker.RECEIVE_TIMEOUT, HttpServerWorker.RECEIVE_TIMEOUT);
+                    timeout = new System.Threading.Timer(this.TimerTimeOut, pto, HttpServerWorker.RECEIVE_TIMEOUT, HttpServerWorker.RECEIVE_TIMEOUT);
                     // nbRC counts consecutive bytes of the sequence CR LF CR LF. Even counts
                     // expect '\r' and odd counts expect '\n', and any other byte resets the count
                     // to 0. Reaching 4 means the header ended. The body is not read here;
@@ -192,6 +193,9 @@ namespace httpserv
             }
             finally
             {
+                // a header phase that ended in an exception leaves its timer running
+                if (timeout != null)
+                    timeout.Dispose();
                 closeConnection();
                 ServerInstance.WriteToEventLog(-1, "Connection closed (CLOSE)");
             }

@@ -35,6 +35,7 @@ namespace httpserv
                 // throw. Keys are stored upper-cased.
                 currentLanguage.Add(line.Substring(0, i).ToUpper(), line.Substring(i + 1));
             }
+            sr.Close();
         }
 
         /// <summary>

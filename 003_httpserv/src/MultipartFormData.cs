@@ -80,7 +80,7 @@ namespace httpserv
             else
             {
                 byte[] fullbuffer = ms.ToArray();
-                value = Encoding.ASCII.GetString(fullbuffer, 0, fullbuffer.Length);
+                value = Encoding.UTF8.GetString(fullbuffer, 0, fullbuffer.Length);
             }
 
             if (ms != null)
@@ -100,7 +100,8 @@ namespace httpserv
                 dirinfo.Create();
             }
 
-            FileInfo info = new FileInfo(originalFileName);
+            // a text field too large for memory is stored under the field's name
+            FileInfo info = new FileInfo(String.IsNullOrEmpty(originalFileName) ? name : originalFileName);
             value = nupath + info.Name;
 
             fs = File.Create(value);
@@ -307,7 +308,8 @@ namespace httpserv
                                                 else if (split3.Length == 2 && split3[0].Trim() == "filename")
                                                 {
                                                     part.originalFileName = split3[1].Trim('"');
-                                                    part.IsFile = true;
+                                                    // an optional file input left empty sends no file name: no file is made
+                                                    part.IsFile = part.originalFileName != "";
                                                 }
                                             }
                                         }
@@ -332,7 +334,16 @@ namespace httpserv
                                 if (toRead + index > len)
                                     toRead = len - index;
 
-                                this.Read(ns, subbuf, toRead);
+                                try
+                                {
+                                    this.Read(ns, subbuf, toRead);
+                                }
+                                catch
+                                {
+                                    // the body ended early: the part's file is closed all the same
+                                    part.close();
+                                    throw;
+                                }
 
                                 int i = 0;
                                 while (i < toRead)
@@ -359,7 +370,8 @@ namespace httpserv
                             }
 
                             part.close();
-                            parts.Add(part.name, part);
+                            // fields may share a name (checkboxes, several files): the last one is kept
+                            parts[part.name] = part;
                         }
                     }
                 }

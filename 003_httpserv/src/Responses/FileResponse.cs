@@ -69,7 +69,11 @@ namespace httpserv.Responses
                    }
                }
                catch (Exception )
-               {}
+               {
+                   // the response is cut short: the connection is closed and the failure reported
+                   mustCloseConnection = true;
+                   return false;
+               }
                finally
                {
                    filestr.Close();

@@ -173,9 +173,6 @@ namespace httpserv.Responses
             // giving server name
             SendData("\r\nServer: Windows Phone Web Server/1.0");
 
-            // Date of response 
-            SendData("\r\nDate: " + TimeStamp.Get(DateTime.Now));
-            
             // date of last file modification (if file response)
             if (lastmodified.HasValue)
                 SendData("\r\nLast-Modified: " + TimeStamp.Get((DateTime) lastmodified));

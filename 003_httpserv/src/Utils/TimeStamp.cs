@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace httpserv.Utils
 {
@@ -9,7 +10,7 @@ namespace httpserv.Utils
 
         public static string Get(DateTime t)
         {
-            return weekDays[(int)t.DayOfWeek] + ", " + t.ToString("dd ") + months[t.Month - 1] + t.ToString(" yyyy HH:mm:ss") + " GMT";
+            return weekDays[(int)t.DayOfWeek] + ", " + t.ToString("dd ", CultureInfo.InvariantCulture) + months[t.Month - 1] + t.ToString(" yyyy HH:mm:ss", CultureInfo.InvariantCulture) + " GMT";
         }
     }
 }
