@@ -10,11 +10,13 @@ namespace Tests
         string keyName = "BackEndTest" + Guid.NewGuid().ToString("N");
         string url;
         string sid = TestServer.Login();
+        string token;
 
         public RegeditTests()
         {
             Registry.CurrentUser.CreateSubKey(keyName).Close();
             url = "/regedit/?key=HKEY_CURRENT_USER%2F" + keyName;
+            token = "&token=" + sid;
         }
 
         public void Dispose()
@@ -39,9 +41,22 @@ namespace Tests
         }
 
         [Fact]
-        public void SubKey_WithASpace_IsAddedFromTheForm()
+        public void MissingKey_IsReportedOnACompletePage()
         {
-            string r = TestServer.Post(url, "newkey=my+sub+key", sid);
+            string r = TestServer.Get(url + "%2Fnothere", sid);
+            Assert.Contains("Error : the key does not exist", r);
+            Assert.EndsWith(httpserv.HtmlPage.docEnd, r);
+        }
+
+        [Fact]
+        public void SubKey_WithASpace_IsAddedFromTheForm_OnlyWithTheFormsToken()
+        {
+            string r = TestServer.Post(url, "newkey=forged", sid);
+            Assert.Contains("Error : the form was not sent from this page", r);
+            Assert.Null(Registry.CurrentUser.OpenSubKey(keyName + "\\forged"));
+            Assert.Contains("<input type=\"hidden\" name=\"token\" value=\"" + sid + "\"/>", r);
+
+            r = TestServer.Post(url, "newkey=my+sub+key" + token, sid);
             Assert.Contains("Key added", r);
             Assert.Contains("/>my sub key</a>", r);
             Assert.NotNull(Registry.CurrentUser.OpenSubKey(keyName + "\\my sub key"));
@@ -50,10 +65,10 @@ namespace Tests
         [Fact]
         public void Values_AreAddedChangedAndReadBack()
         {
-            Assert.Contains("Value added", TestServer.Post(url, "regvalue=count&valuedata=4000000000&datatype=DWord", sid));
-            Assert.Contains("Value added", TestServer.Post(url, "regvalue=lines&valuedata=one%0D%0Atwo&datatype=MultiString", sid));
-            Assert.Contains("Value added", TestServer.Post(url, "regvalue=text&valuedata=old&datatype=String", sid));
-            string r = TestServer.Post(url, "value=text&valuedata=new+text&datatype=String", sid);
+            Assert.Contains("Value added", TestServer.Post(url, "regvalue=count&valuedata=4000000000&datatype=DWord" + token, sid));
+            Assert.Contains("Value added", TestServer.Post(url, "regvalue=lines&valuedata=one%0D%0Atwo&datatype=MultiString" + token, sid));
+            Assert.Contains("Value added", TestServer.Post(url, "regvalue=text&valuedata=old&datatype=String" + token, sid));
+            string r = TestServer.Post(url, "value=text&valuedata=new+text&datatype=String" + token, sid);
             Assert.Contains("Value updated", r);
             Assert.Contains(">count</a> = 4000000000<br/>", r);
             Assert.Contains(">lines</a> = one\r\ntwo<br/>", r);
@@ -64,7 +79,7 @@ namespace Tests
         [Fact]
         public void MalformedDWord_ShowsTheError()
         {
-            string r = TestServer.Post(url, "regvalue=count&valuedata=12x&datatype=DWord", sid);
+            string r = TestServer.Post(url, "regvalue=count&valuedata=12x&datatype=DWord" + token, sid);
             Assert.Contains("Error : System.FormatException", r);
             Assert.Null(Registry.CurrentUser.OpenSubKey(keyName).GetValue("count"));
         }

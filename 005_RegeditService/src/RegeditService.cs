@@ -49,6 +49,7 @@ namespace RegeditService
             }
             
             RegeditResponse r = new RegeditResponse(Request);
+            r.sid = sid;
             sendResponse(r);
             
             return true;
@@ -58,6 +59,7 @@ namespace RegeditService
     class RegeditResponse : Response
     {
         string key = null; // /HKEY_LOCAL_MACHINE/SOFTWARE/...
+        public string sid = null; // sent back by each form, which a form posted from another site cannot hold
         List<HtmlPage.MenuItem> menu = new List<HtmlPage.MenuItem>();
 
         public RegeditResponse(HttpRequest req) : base(req)
@@ -138,13 +140,34 @@ namespace RegeditService
                     return false;
                 }
 
-                for (int i = 1; i < keys.Length; i++)
+                for (int i = 1; i < keys.Length && rk != null; i++)
                 {
-                    rk = rk.OpenSubKey(keys[i], true);
+                    Microsoft.Win32.RegistryKey parent = rk;
+                    try
+                    {
+                        // opened for writing only when a form is posted, so that a protected key can still be viewed
+                        rk = rk.OpenSubKey(keys[i], request.HttpMethod == "POST");
+                    }
+                    catch (System.Security.SecurityException)
+                    {
+                        rk = null;
+                    }
+                    parent.Close();
+                }
+
+                if (rk == null)
+                {
+                    SendData("<p style=\"background-color:#FFEEEE;border-color:#DD0000;border-style:solid;\">Error : the key does not exist or cannot be opened</p>");
+                    SendData(HtmlPage.docEnd);
+                    return true;
                 }
 
 
-                if (request.HttpMethod == "POST")
+                if (request.HttpMethod == "POST" && request.AllParams["token"] != sid)
+                {
+                    mes = "<p style=\"background-color:#FFEEEE;border-color:#DD0000;border-style:solid;\">Error : the form was not sent from this page</p>";
+                }
+                else if (request.HttpMethod == "POST")
                 {
                     // modification de valeur ou creation de cle
                     string newkey = request.AllParams["newkey"];
@@ -154,7 +177,7 @@ namespace RegeditService
                     {
                         if (newkey != null)
                         {
-                            rk.CreateSubKey(newkey);
+                            rk.CreateSubKey(newkey).Close();
                             mes = "<p style=\"background-color:#EEFFEE;border-color:#00DD00;border-style:solid;\">Key added</p>";
                         }
                         else
@@ -261,6 +284,7 @@ namespace RegeditService
 
                 SendData("<br/><h3>" + Languages.getText("addkey") + " :</h3>");
                 SendData("<form method=\"POST\" action=\"?key=" + Uri.EscapeDataString(key) + "\">");
+                SendData("<input type=\"hidden\" name=\"token\" value=\"" + sid + "\"/>");
                 SendData("Add a key : <input type=\"text\" name=\"newkey\"/><input type=\"submit\" value=\"OK\"/>");
                 SendData("</form>");
 
@@ -287,6 +311,7 @@ namespace RegeditService
                 {
                     showAddEditValue(rk, null, null);
                 }
+                rk.Close();
             }
             
             
@@ -300,7 +325,8 @@ namespace RegeditService
         {
             object data = rk.GetValue(val);
             Microsoft.Win32.RegistryValueKind kind = rk.GetValueKind(val);
-            if (kind == Microsoft.Win32.RegistryValueKind.Binary)
+            // values of the other kinds (no type, links, resource lists) are read as bytes too
+            if (kind == Microsoft.Win32.RegistryValueKind.Binary || data is byte[])
             {
                 data = BitConverter.ToString(data as byte[]);
             }
@@ -373,6 +399,7 @@ namespace RegeditService
             SendData("<br/><img src=\"/img/registryString.png\"/><label for=\"inputS\"><input id=\"inputS\" type=\"radio\" name=\"datatype\" value=\"String\"" + (kind=="String"?" checked=\"true\"":"") + "/>String</label>");
             SendData("<br/><img src=\"/img/registryMultiString.png\"/><label for=\"inputMS\"><input id=\"inputMS\" type=\"radio\" name=\"datatype\" value=\"MultiString\"" + (kind=="MultiString"?" checked=\"true\"":"") + "/>MultiString</label>");
             SendData("<br/><img src=\"/img/registryExpandString.png\"/><label for=\"inputES\"><input id=\"inputES\" type=\"radio\" name=\"datatype\" value=\"ExpandString\"" + (kind=="ExpandString"?" checked=\"true\"":"") + "/>ExpandString</label>");
+            SendData("<input type=\"hidden\" name=\"token\" value=\"" + sid + "\"/>");
             SendData("</td></tr>");
 
             SendData("<tr><td colspan=\"2\" style=\"text-align:right;\"><input type=\"submit\" value=\"OK\" style=\"width:100px; height:30px;\"/></td></tr>");
