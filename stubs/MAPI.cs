@@ -7,6 +7,15 @@ namespace Util
     {
         public interface IMAPISession
         {
+            int Logoff(int ulUIParam, int ulFlags, int ulReserved);
+        }
+
+        class MAPISession : IMAPISession
+        {
+            public int Logoff(int ulUIParam, int ulFlags, int ulReserved)
+            {
+                return 0;
+            }
         }
 
         public static int MAPIInitialize(IntPtr lpMapiInit)
@@ -14,8 +23,13 @@ namespace Util
             return 0;
         }
 
+        public static void MAPIUninitialize()
+        {
+        }
+
         public static int MAPILogonEx(int ulUIParam, string lpszProfileName, string lpszPassword, int flFlags, ref IMAPISession lppSession)
         {
+            lppSession = new MAPISession();
             return 0;
         }
     }

@@ -7,7 +7,7 @@ using System.IO;
 
 namespace Microsoft.WindowsMobile.PocketOutlook
 {
-    public class OutlookSession
+    public class OutlookSession : IDisposable
     {
         public ContactFolder Contacts
         {
@@ -17,6 +17,13 @@ namespace Microsoft.WindowsMobile.PocketOutlook
         public SmsAccount SmsAccount
         {
             get { return new SmsAccount(); }
+        }
+
+        /// <summary>
+        /// The device releases the session's native handle here; this stand-in holds none.
+        /// </summary>
+        public void Dispose()
+        {
         }
     }
 

@@ -59,12 +59,18 @@ namespace MessagingService
             SendData("</form>");
 
             SmsAccount account = myOutlookSession.SmsAccount;
+            // the session's native handle is released once the page has what it needs
+            myOutlookSession.Dispose();
 
-            Util.MAPI.MAPIInitialize(IntPtr.Zero);
+            // each MAPI session that logs on logs off, and each initialization that succeeds is undone
+            if (Util.MAPI.MAPIInitialize(IntPtr.Zero) == 0)
+            {
+                Util.MAPI.IMAPISession _var_mapisession= null;
 
-            Util.MAPI.IMAPISession _var_mapisession= null;
-
-            Util.MAPI.MAPILogonEx(0,null,null,0, ref _var_mapisession);
+                if (Util.MAPI.MAPILogonEx(0,null,null,0, ref _var_mapisession) == 0)
+                    _var_mapisession.Logoff(0, 0, 0);
+                Util.MAPI.MAPIUninitialize();
+            }
 
             SendData("");
 
