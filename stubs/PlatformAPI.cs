@@ -21,7 +21,7 @@ namespace FileSystemService
         [StructLayout(LayoutKind.Sequential)]
         public class SYSTEM_POWER_STATUS_EX2
         {
-            public int BatteryLifePercent;
+            public byte BatteryLifePercent;
         }
 
         /// <summary>
@@ -65,18 +65,18 @@ namespace FileSystemService
         }
 
         /// <summary>
-        /// Fills in the battery level of this machine's battery, or -1 where it has none.
+        /// Fills in the battery level of this machine's battery, or 255 (unknown) where it has none, as the device does.
         /// </summary>
         public static uint GetSystemPowerStatusEx2(SYSTEM_POWER_STATUS_EX2 pSystemPowerStatusEx2, uint dwLen, bool fUpdate)
         {
-            pSystemPowerStatusEx2.BatteryLifePercent = -1;
+            pSystemPowerStatusEx2.BatteryLifePercent = 255;
             string supplies = "/sys/class/power_supply";
             if (Directory.Exists(supplies))
             {
                 foreach (string supply in Directory.GetDirectories(supplies))
                 {
                     if (File.Exists(supply + "/capacity"))
-                        pSystemPowerStatusEx2.BatteryLifePercent = int.Parse(File.ReadAllText(supply + "/capacity").Trim());
+                        pSystemPowerStatusEx2.BatteryLifePercent = byte.Parse(File.ReadAllText(supply + "/capacity").Trim());
                 }
             }
             return dwLen;

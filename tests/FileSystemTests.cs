@@ -154,7 +154,7 @@ namespace Tests
             body.Write(data, 0, data.Length);
             body.Write(tail, 0, tail.Length);
             MemoryStream request = new MemoryStream();
-            byte[] header = Encoding.ASCII.GetBytes("POST " + url + "?mode=upload HTTP/1.1\r\nCookie: SID=" + sid + "\r\nContent-Type: multipart/form-data; boundary=XYZ\r\nContent-Length: " + body.Length + "\r\n\r\n");
+            byte[] header = Encoding.ASCII.GetBytes("POST " + url + "?mode=upload&token=" + sid + " HTTP/1.1\r\nCookie: SID=" + sid + "\r\nContent-Type: multipart/form-data; boundary=XYZ\r\nContent-Length: " + body.Length + "\r\n\r\n");
             request.Write(header, 0, header.Length);
             body.WriteTo(request);
 
@@ -164,29 +164,60 @@ namespace Tests
         }
 
         [Fact]
+        public void Upload_TakesEmptyFileInputs_SharedNames_LargeAndNonAsciiFields()
+        {
+            string note = new string('x', 20000);
+            string body = "--XYZ\r\nContent-Disposition: form-data; name=\"file\"; filename=\"\"\r\n\r\n\r\n" +
+                "--XYZ\r\nContent-Disposition: form-data; name=\"file\"; filename=\"a.txt\"\r\n\r\nAAA\r\n" +
+                "--XYZ\r\nContent-Disposition: form-data; name=\"file\"; filename=\"b.txt\"\r\n\r\nBBB\r\n" +
+                "--XYZ\r\nContent-Disposition: form-data; name=\"note\"\r\n\r\n" + note + "\r\n--XYZ--\r\n";
+            string request = " HTTP/1.1\r\nCookie: SID=" + sid + "\r\nContent-Type: multipart/form-data; boundary=XYZ\r\nContent-Length: " + body.Length + "\r\n\r\n" + body;
+            Assert.Equal("403", TestServer.Status(TestServer.Send("POST " + url + "?mode=upload" + request)));
+            Assert.False(Directory.Exists(folder + "/Uploaded files"));
+
+            string r = TestServer.Send("POST " + url + "?mode=upload&token=" + sid + request);
+            Assert.Equal("302", TestServer.Status(r));
+            Assert.Equal("AAA", File.ReadAllText(folder + "/Uploaded files/a.txt"));
+            Assert.Equal("BBB", File.ReadAllText(folder + "/Uploaded files/b.txt"));
+            Assert.Equal(note, File.ReadAllText(folder + "/Uploaded files/note"));
+            Assert.Equal(3, Directory.GetFiles(folder + "/Uploaded files").Length);
+
+            httpserv.Part part = new httpserv.Part(folder);
+            byte[] text = Encoding.UTF8.GetBytes("d\u00e9j\u00e0 vu");
+            part.addData(text, 0, text.Length);
+            part.close();
+            Assert.Equal("d\u00e9j\u00e0 vu", part.value);
+        }
+
+        [Fact]
         public void EditView_DeletesAndRenames()
         {
             File.WriteAllText(folder + "/a.txt", "hello");
             Directory.CreateDirectory(folder + "/sub/inner");
             string r = TestServer.Get(url + "?mode=edit", sid);
             Assert.Contains("<a href=\"a.txt?action=rename\">", r);
+            Assert.Contains("<a href=\"a.txt?action=delete&amp;token=" + sid + "\">", r);
+            Assert.Contains("action=\"?mode=upload&amp;token=" + sid + "\"", r);
 
             r = TestServer.Get(url + "a.txt?action=rename", sid);
             Assert.Contains("name=\"newname\" value=\"a.txt\"", r);
-            r = TestServer.Post(url + "a.txt?action=rename", "newname=b+c.txt", sid);
+            Assert.Contains("name=\"token\" value=\"" + sid + "\"", r);
+            Assert.Equal("403", TestServer.Status(TestServer.Post(url + "a.txt?action=rename", "newname=forged.txt", sid)));
+            r = TestServer.Post(url + "a.txt?action=rename", "newname=b+c.txt&token=" + sid, sid);
             Assert.Equal("302", TestServer.Status(r));
             Assert.Equal(url.Replace("%20", " ") + "?mode=edit", TestServer.Header(r, "Location"));
             Assert.Equal("hello", File.ReadAllText(folder + "/b c.txt"));
             Assert.False(File.Exists(folder + "/a.txt"));
 
-            r = TestServer.Get(url + "sub/?action=delete", sid);
+            r = TestServer.Get(url + "sub/?action=delete&token=" + sid, sid);
             Assert.Equal(url.Replace("%20", " ") + "?mode=edit", TestServer.Header(r, "Location"));
             Assert.False(Directory.Exists(folder + "/sub"));
-            TestServer.Get(url + "b%20c.txt?action=delete", sid);
+            TestServer.Get(url + "b%20c.txt?action=delete&token=" + sid, sid);
             Assert.False(File.Exists(folder + "/b c.txt"));
 
             File.WriteAllText(folder + "/kept.txt", "x");
             Assert.Equal("302", TestServer.Status(TestServer.Get(url + "kept.txt?action=delete", null)));
+            Assert.Equal("403", TestServer.Status(TestServer.Get(url + "kept.txt?action=delete", sid)));
             Assert.True(File.Exists(folder + "/kept.txt"));
         }
     }

@@ -93,6 +93,14 @@ namespace FileSystemService
 					throw new PathException(sLogicalPath);
 				}
 
+				// a form posted from another site does not hold the session id
+				if(Request.AllParams["token"]!=ssid)
+				{
+					ErrorResponse fr=new ErrorResponse(Request,Response.ResponseType.ACCESS_FORBIDDEN);
+					fr.mustCloseConnection=true;
+					return sendResponse(fr);
+				}
+
 				MultipartFormData req=new MultipartFormData(Request,sLogicalPath);
 				if(Request.ContentLength>0)
 				{
@@ -142,7 +150,7 @@ namespace FileSystemService
 				string sEntry=sLogicalPath.TrimEnd(System.IO.Path.DirectorySeparatorChar);
 				if( (action=="delete" || action=="rename") && (System.IO.File.Exists(sEntry) || System.IO.Directory.Exists(sEntry)) )
 				{
-					return sendResponse(EditEntry(action, sEntry));
+					return sendResponse(EditEntry(action, sEntry, ssid));
 				}
 
 				// do we have _ONE_ file ?
@@ -159,13 +167,21 @@ namespace FileSystemService
 					   Request.GetParams.ContainsKey("w"))
 					{
 						// what is the width ?
-						int w=int.Parse(Request.GetParams["w"]);
+						int w;
+						bool bSizeOk=int.TryParse(Request.GetParams["w"], out w);
 						int h=w;
 
 						// what is the height?				
 						if(Request.GetParams.ContainsKey("h"))
 						{							
-							h=int.Parse(Request.GetParams["h"]);							
+							bSizeOk=int.TryParse(Request.GetParams["h"], out h) && bSizeOk;							
+						}
+
+						// a width or height that is no number
+						if(!bSizeOk)
+						{
+							ErrorResponse er=new ErrorResponse(Request,Response.ResponseType.INTERNAL_SERVER_ERROR);
+							return sendResponse(er);
 						}
 							
 						// Send a Thumbnail Response
@@ -197,7 +213,9 @@ namespace FileSystemService
 						}
 						else
 						{
-							r=new ListingResponse(Request, sLogicalPath, Request.sRequestedPath );
+							ListingResponse lr=new ListingResponse(Request, sLogicalPath, Request.sRequestedPath );
+							lr.sid=ssid;
+							r=lr;
 						}
 						return sendResponse(r);
 					}
@@ -218,13 +236,18 @@ namespace FileSystemService
 		}
 
 		// Deletes or renames the entry, then redirects to its folder's edit view; a rename
-		// without a new name asks for it first.
-		Response EditEntry(string action, string sEntry)
+		// without a new name asks for it first. The links and the form carry the session id as
+		// token, which a link or form of another site cannot hold.
+		Response EditEntry(string action, string sEntry, string ssid)
 		{
 			string newname=Request.AllParams["newname"];
 			if(action=="rename" && newname==null)
 			{
-				return new RenameResponse(Request, System.IO.Path.GetFileName(sEntry));
+				return new RenameResponse(Request, System.IO.Path.GetFileName(sEntry), ssid);
+			}
+			if(Request.AllParams["token"]!=ssid)
+			{
+				return new ErrorResponse(Request,Response.ResponseType.ACCESS_FORBIDDEN);
 			}
 
 			bool isFolder=System.IO.Directory.Exists(sEntry);

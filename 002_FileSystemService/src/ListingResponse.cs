@@ -19,6 +19,7 @@ namespace FileSystemService
         string sPhysicalPath;
         string sLogicalPrefixPath;
         string sLogicalPath;
+        public string sid; // the token of the upload form and the delete links
 
         List<HtmlPage.MenuItem> menu = new List<HtmlPage.MenuItem>();
 
@@ -228,7 +229,7 @@ namespace FileSystemService
                 bool bHasFolderjpg = false;
                 // In music view, a folder.jpg in the folder becomes the header image. The check is
                 // case-insensitive on the file name only.
-                if (currentView == ViewTypes.music)
+                if (currentView == ViewTypes.music && sPhysicalPath != "")
                 {
                     foreach (string file in files)
                     {
@@ -261,7 +262,7 @@ namespace FileSystemService
                 }
 
                 SendData("<div id=\"divFormUpload\" style=\"display:none;\" class=\"toolbuttonSelected\">");
-                SendData(HtmlPage.loadContent("upload"));
+                SendData(HtmlPage.loadContent("upload").Replace("?mode=upload", "?mode=upload&amp;token=" + sid));
                 SendData("</div>");
 
                 SendData("<div id=\"divChangeView\" style=\"display:none;\" class=\"toolbuttonSelected\">");
@@ -330,7 +331,7 @@ namespace FileSystemService
                     {
                         string currDir = folder.Remove(0, sPhysicalPath.Length);
                         string encDir = htmlEncode(currDir);
-                        SendData("\n<tr><td><a href=\"" + encDir + "/\"><img src=\"/img/folderclosed.png\" style=\"width:16px;height:16px;\">" + encDir + "</a> - <a href=\"" + encDir + "/?action=rename\">(Rename)</a> - <a href=\"" + encDir + "/?action=delete\">(Delete)</a></td><td align=\"right\"></td></tr>");
+                        SendData("\n<tr><td><a href=\"" + encDir + "/\"><img src=\"/img/folderclosed.png\" style=\"width:16px;height:16px;\">" + encDir + "</a> - <a href=\"" + encDir + "/?action=rename\">(Rename)</a> - <a href=\"" + encDir + "/?action=delete&amp;token=" + sid + "\">(Delete)</a></td><td align=\"right\"></td></tr>");
                     }
 
                     foreach (string file in files)
@@ -338,7 +339,7 @@ namespace FileSystemService
                         string currFile = file.Remove(0, sPhysicalPath.Length);
                         string ext = getFileExt(currFile);
                         string encFile = htmlEncode(currFile);
-                        SendData("\n<tr><td><a href=\"" + encFile + "\"><img src=\"/img/" + FileTypes.GetIcon(ext) + "\" style=\"width:16px;height:16px;\">" + encFile + "</a> - <a href=\"" + encFile + "?action=rename\">(Rename)</a> - <a href=\"" + encFile + "?action=delete\">(Delete)</a></td><td align=\"right\">" + (Math.Ceiling((new FileInfo(file).Length) / (float)1024)).ToString() + " ko</td></tr>");
+                        SendData("\n<tr><td><a href=\"" + encFile + "\"><img src=\"/img/" + FileTypes.GetIcon(ext) + "\" style=\"width:16px;height:16px;\">" + encFile + "</a> - <a href=\"" + encFile + "?action=rename\">(Rename)</a> - <a href=\"" + encFile + "?action=delete&amp;token=" + sid + "\">(Delete)</a></td><td align=\"right\">" + (Math.Ceiling((new FileInfo(file).Length) / (float)1024)).ToString() + " ko</td></tr>");
                     }
                     SendData("</table>");
                 }
@@ -711,7 +712,8 @@ namespace FileSystemService
             PlatformAPI.GetSystemPowerStatusEx2(powerStatus, (uint)Marshal.SizeOf((object)powerStatus), true);
             iBatteryLevel = powerStatus.BatteryLifePercent;
 
-            if (iBatteryLevel != -1)
+            // 255 is the level of a battery whose charge is unknown
+            if (iBatteryLevel != -1 && iBatteryLevel != 255)
             {
                 SendData("\n<br><br><h3>" + Languages.getText("batterylevel") + " :</h3>");
                 showProgressBar(iBatteryLevel);
