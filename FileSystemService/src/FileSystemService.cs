@@ -96,34 +96,34 @@ namespace FileSystemService
 				// a form posted from another site does not hold the session id
 				if(Request.AllParams["token"]!=ssid)
 				{
-					ErrorResponse fr=new ErrorResponse(Request,Response.ResponseType.ACCESS_FORBIDDEN);
-					fr.mustCloseConnection=true;
-					return sendResponse(fr);
+					ErrorResponse er=new ErrorResponse(Request,Response.ResponseType.ACCESS_FORBIDDEN);
+					er.mustCloseConnection=true;
+					return sendResponse(er);
 				}
 
-				MultipartFormData req=new MultipartFormData(Request,sLogicalPath);
+				MultipartFormData formData=new MultipartFormData(Request,sLogicalPath);
 				if(Request.ContentLength>0)
 				{
 					try
 					{
-						req.ReadMultipartBody(Request.ContentType,Request.ContentLength,Request.networkStream);
+						formData.ReadMultipartBody(Request.ContentType,Request.ContentLength,Request.networkStream);
 					
 						// redirect to the file manager
-						ErrorResponse fr=new ErrorResponse(Request,Response.ResponseType.MOVED_TEMPORARILY);
-						fr.newLocation=Request.sRequestedPath;
-						return sendResponse(fr);
+						ErrorResponse er=new ErrorResponse(Request,Response.ResponseType.MOVED_TEMPORARILY);
+						er.newLocation=Request.sRequestedPath;
+						return sendResponse(er);
 					}
 					catch(Exception)
 					{
-						ErrorResponse fr=new ErrorResponse(Request,Response.ResponseType.INTERNAL_SERVER_ERROR);
-						return sendResponse(fr);
+						ErrorResponse er=new ErrorResponse(Request,Response.ResponseType.INTERNAL_SERVER_ERROR);
+						return sendResponse(er);
 					}
 				}
 				else
 				{
-					ErrorResponse fr=new ErrorResponse(Request,Response.ResponseType.MOVED_TEMPORARILY);
-					fr.newLocation="/";
-					return sendResponse(fr);
+					ErrorResponse er=new ErrorResponse(Request,Response.ResponseType.MOVED_TEMPORARILY);
+					er.newLocation="/";
+					return sendResponse(er);
 				}
 			}
 			else
@@ -131,9 +131,9 @@ namespace FileSystemService
 				// Empty path, redirect to added "/"
 				if( sLogicalPath == null )
 				{
-					ErrorResponse fr=new ErrorResponse(Request,Response.ResponseType.MOVED_TEMPORARILY);
-					fr.newLocation=Request.sRequestedPath + "/";
-					return sendResponse(fr);
+					ErrorResponse er=new ErrorResponse(Request,Response.ResponseType.MOVED_TEMPORARILY);
+					er.newLocation=Request.sRequestedPath + "/";
+					return sendResponse(er);
 				}
 
 				// on nettoie las caracteres interdits

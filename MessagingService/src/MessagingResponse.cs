@@ -65,10 +65,10 @@ namespace MessagingService
             // each MAPI session that logs on logs off, and each initialization that succeeds is undone
             if (Util.MAPI.MAPIInitialize(IntPtr.Zero) == 0)
             {
-                Util.MAPI.IMAPISession _var_mapisession= null;
+                Util.MAPI.IMAPISession mapiSession= null;
 
-                if (Util.MAPI.MAPILogonEx(0,null,null,0, ref _var_mapisession) == 0)
-                    _var_mapisession.Logoff(0, 0, 0);
+                if (Util.MAPI.MAPILogonEx(0,null,null,0, ref mapiSession) == 0)
+                    mapiSession.Logoff(0, 0, 0);
                 Util.MAPI.MAPIUninitialize();
             }
 

@@ -171,8 +171,8 @@ namespace RegeditService
                 {
                     // modification de valeur ou creation de cle
                     string newkey = request.AllParams["newkey"];
-                    string val2 = request.AllParams["regvalue"];
-                    string data2 = request.AllParams["valuedata"];
+                    string newvalue = request.AllParams["regvalue"];
+                    string valuedata = request.AllParams["valuedata"];
                     try
                     {
                         if (newkey != null)
@@ -208,12 +208,12 @@ namespace RegeditService
                                 rvk = Microsoft.Win32.RegistryValueKind.ExpandString;
                             }
 
-                            object data = data2;
+                            object data = valuedata;
 
 
                             if (rvk == Microsoft.Win32.RegistryValueKind.Binary)
                             {
-                                string[] s_data = data2.Split('-');
+                                string[] s_data = valuedata.Split('-');
                                 data = new byte[s_data.Length];
                                 for (int i = 0; i < s_data.Length; i++)
                                 {
@@ -222,12 +222,12 @@ namespace RegeditService
                             }
                             else if (rvk == Microsoft.Win32.RegistryValueKind.DWord)
                             {
-                                UInt32 data32 = UInt32.Parse(data2);
+                                UInt32 data32 = UInt32.Parse(valuedata);
                                 data = (Int32)data32;
                             }
                             else if (rvk == Microsoft.Win32.RegistryValueKind.QWord)
                             {
-                                UInt64 data64 = UInt64.Parse(data2);
+                                UInt64 data64 = UInt64.Parse(valuedata);
                                 data = (Int64)data64;
                             }
                             else if (rvk == Microsoft.Win32.RegistryValueKind.MultiString)
@@ -241,10 +241,10 @@ namespace RegeditService
                             }
 
 
-                            if (val2 != null)
+                            if (newvalue != null)
                             {
                                 // ajout d'une nouvelle valeur
-                                rk.SetValue(val2, data, rvk);
+                                rk.SetValue(newvalue, data, rvk);
                                 mes = "<p style=\"background-color:#EEFFEE;border-color:#00DD00;border-style:solid;\">Value added</p>";
                             }
                             else

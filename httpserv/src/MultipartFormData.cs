@@ -226,13 +226,13 @@ namespace httpserv
             bool finish = false;
 
 
-            string[] content_type2 = type.Split(';');
-            if (content_type2.Length == 2 && content_type2[0].ToLower().Trim() == "multipart/form-data")
+            string[] contentTypeParams = type.Split(';');
+            if (contentTypeParams.Length == 2 && contentTypeParams[0].ToLower().Trim() == "multipart/form-data")
             {
-                string[] boundary1 = content_type2[1].Split('=');
-                if (boundary1.Length == 2 && boundary1[0].ToLower().Trim() == "boundary")
+                string[] boundaryParam = contentTypeParams[1].Split('=');
+                if (boundaryParam.Length == 2 && boundaryParam[0].ToLower().Trim() == "boundary")
                 {
-                    string boundary = boundary1[1];
+                    string boundary = boundaryParam[1];
                     byte[] endOfFormDataSeperator = Encoding.ASCII.GetBytes("\r\n--" + boundary);
 
                     Part part = null;
@@ -284,37 +284,37 @@ namespace httpserv
                             }
                             else
                             {
-                                string[] tab = new string[2];
+                                string[] header = new string[2];
 
                                 int i = str.IndexOf(':');
                                 if (i != -1)
                                 {
-                                    tab[0] = str.Substring(0, i);
-                                    tab[1] = str.Substring(i + 1, str.Length - i - 1);
+                                    header[0] = str.Substring(0, i);
+                                    header[1] = str.Substring(i + 1, str.Length - i - 1);
 
-                                    if (tab[0].ToLower() == "content-disposition")
+                                    if (header[0].ToLower() == "content-disposition")
                                     {
-                                        string[] split2 = tab[1].Split(';');
-                                        if (split2[0].Trim() == "form-data")
+                                        string[] dispositionParams = header[1].Split(';');
+                                        if (dispositionParams[0].Trim() == "form-data")
                                         {
-                                            for (int j = 1; j < split2.Length; j++)
+                                            for (int j = 1; j < dispositionParams.Length; j++)
                                             {
-                                                string[] split3 = split2[j].Split('=');
+                                                string[] param = dispositionParams[j].Split('=');
 
-                                                if (split3.Length == 2 && split3[0].Trim() == "name")
+                                                if (param.Length == 2 && param[0].Trim() == "name")
                                                 {
-                                                    part.name = split3[1].Trim('"');
+                                                    part.name = param[1].Trim('"');
                                                 }
-                                                else if (split3.Length == 2 && split3[0].Trim() == "filename")
+                                                else if (param.Length == 2 && param[0].Trim() == "filename")
                                                 {
-                                                    part.originalFileName = split3[1].Trim('"');
+                                                    part.originalFileName = param[1].Trim('"');
                                                     // an optional file input left empty sends no file name: no file is made
                                                     part.IsFile = part.originalFileName != "";
                                                 }
                                             }
                                         }
                                     }
-                                    else if (tab[0].ToLower() == "content-type")
+                                    else if (header[0].ToLower() == "content-type")
                                     {
                                         
                                     }

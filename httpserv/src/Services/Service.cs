@@ -48,16 +48,16 @@ namespace httpserv.Services
             switch(args[1])
             {
                 case "authent":
-                    AuthentService tas = new AuthentService();
-                    tas.request = request;
-                    return tas; 
+                    AuthentService authentService = new AuthentService();
+                    authentService.request = request;
+                    return authentService; 
             }
-            System.Reflection.Assembly ass = null;
-            if (request.ServerInstance.slServices.TryGetValue(args[1], out ass))
+            System.Reflection.Assembly assembly = null;
+            if (request.ServerInstance.slServices.TryGetValue(args[1], out assembly))
             {
                 // The first type in the assembly that derives from Service is used. That type
                 // needs a public parameterless constructor for CreateInstance to work.
-                System.Type[] types = ass.GetTypes();
+                System.Type[] types = assembly.GetTypes();
                 int serviceType = -1;
                 for (int i = 0; i < types.Length; i++)
                 {
