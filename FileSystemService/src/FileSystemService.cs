@@ -158,9 +158,6 @@ namespace FileSystemService
 				{
 						
 					System.IO.FileInfo fi=new System.IO.FileInfo(sEntry);
-
-					string p=fi.FullName;
-					p=(new System.Uri(p)).AbsolutePath;
 					
 					// Is it an image file, and do we have a thumnail inits parameters ?
 					if(FileTypes.GetMimeType(fi.Extension).StartsWith("image/") && 

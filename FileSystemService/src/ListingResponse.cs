@@ -245,7 +245,7 @@ namespace FileSystemService
                 {
                     SendData("<div class=\"header\"><h1><img src=\"/img/homeicon.png\" style=\"height:64px;\">" + pathPart + "</h1>");
                 }
-                else if (currentView == ViewTypes.music && bHasFolderjpg != false)
+                else if (currentView == ViewTypes.music && bHasFolderjpg)
                 {
                     // The src is relative, so it resolves against the current folder URL and
                     // serves that folder's folder.jpg.
@@ -709,7 +709,7 @@ namespace FileSystemService
             int iBatteryLevel = -1;
 
             PlatformAPI.SYSTEM_POWER_STATUS_EX2 powerStatus = new PlatformAPI.SYSTEM_POWER_STATUS_EX2();
-            PlatformAPI.GetSystemPowerStatusEx2(powerStatus, (uint)Marshal.SizeOf((object)powerStatus), true);
+            PlatformAPI.GetSystemPowerStatusEx2(powerStatus, (uint)Marshal.SizeOf(powerStatus), true);
             iBatteryLevel = powerStatus.BatteryLifePercent;
 
             // 255 is the level of a battery whose charge is unknown

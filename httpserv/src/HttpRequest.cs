@@ -264,7 +264,6 @@ namespace httpserv
                 {
                     if (ContentType != null && ContentType.StartsWith("application/x-www-form-urlencoded"))
                     {
-                        HttpRequestContent requestContent = new HttpRequestContent();
                         MemoryStream body = new MemoryStream();
                         byte[] buffer = new byte[Math.Min(nContentLength, 4096)];
                         int read = 0;

@@ -184,7 +184,7 @@ namespace httpserv
             WriteToEventLog(1, "Server started", true);
             try
             {
-                lstnSocket = new TcpListener(IPAddress.Any, (int)port);
+                lstnSocket = new TcpListener(IPAddress.Any, port);
                 lstnSocket.Start();
                 bRunning = true;
 

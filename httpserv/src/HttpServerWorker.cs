@@ -146,7 +146,7 @@ namespace httpserv
                     // expect '\r' and odd counts expect '\n', and any other byte resets the count
                     // to 0. Reaching 4 means the header ended. The body is not read here;
                     // HttpRequest.Process reads it.
-                    while (nbRC != (2 * 2))
+                    while (nbRC != 4)
                     {
                         b = strmClient.ReadByte();
                         if (b == -1)
@@ -169,7 +169,7 @@ namespace httpserv
                         req.ms.WriteByte((byte)b);
                     }
                     // Dispose and reset the timeout timer
-                    timeout.Change(-1, -1);
+                    timeout.Change(Timeout.Infinite, Timeout.Infinite);
                     timeout.Dispose();
 
                     req.Process();

@@ -245,7 +245,7 @@ namespace httpserv
 
                         bool prec_r = false;
                         bool b_continue = true;
-                        while (index < len && b_continue != false)
+                        while (index < len && b_continue)
                         {
                             char c = (char)ReadByte(ns);
                             if (c == '\r')

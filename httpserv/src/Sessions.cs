@@ -24,10 +24,7 @@ namespace httpserv
         /// </summary>
         protected Session openSession(User user, String IP)
         {
-            String sid = "";
-            Guid g = new Guid();
-            g = Guid.NewGuid();
-            sid = g.ToString().Replace("-", "");
+            String sid = Guid.NewGuid().ToString().Replace("-", "");
             Session session = new Session(sid, IP, user);
             lock(sessionList)
                 sessionList.Add(sid, session);
