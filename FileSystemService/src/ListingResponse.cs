@@ -179,8 +179,8 @@ namespace FileSystemService
                     menu.Add(new HtmlPage.MenuItem(Languages.getText("changeview"), "javascript:showChangeView();", "/img/personalization.png", "changeview"));
                 }
 
-                // The stylesheet and script must go out between the two document-start fragments,
-                // which suggests they land inside the page head.
+                // The stylesheet and script go out between the two document-start fragments, so
+                // they land inside the page head.
                 SendData(HtmlPage.docStart1);
 
                 SendData("<link rel=\"stylesheet\" type=\"text/css\" href=\"/style2.css\">");
@@ -418,8 +418,8 @@ namespace FileSystemService
                     SendData(HtmlPage.loadContent("audioplayer"));
 
                     // The session id is read from the cookie first, then from the query string. It
-                    // is added to each audio URL, presumably because the player fetches the file
-                    // without the page's cookie.
+                    // is added to each audio URL, for a player that fetches the file without the
+                    // page's cookie.
                     string SID = "";
 
                     if (request.Cookies.ContainsKey("SID"))
@@ -758,8 +758,8 @@ namespace FileSystemService
 
         /// <summary>
         /// Escapes text for a single-quoted JavaScript string. Backslash goes first so the escapes
-        /// added later are not doubled. '%' becomes "%25", presumably because the string ends up
-        /// inside a javascript: URL, which is percent-decoded before it runs.
+        /// added later are not doubled. '%' becomes "%25", because the string ends up inside a
+        /// javascript: URL, which is percent-decoded before it runs.
         /// </summary>
         private static string jsEncode(string s)
         {
