@@ -377,13 +377,4 @@ namespace httpserv
         }
     }
 
-    class HttpRequestContent
-    {
-
-        public HttpRequestContent() { }
-
-
-        public void addToContent(byte content){}
-    }
-
 }
